@@ -27,6 +27,7 @@ namespace sysavio
 		private System.Windows.Forms.MenuItem menuItem4;
 		private System.Windows.Forms.MenuItem menuItem5;
 		private System.Windows.Forms.Button button1;
+		private System.Windows.Forms.Button button3;
 		private System.Windows.Forms.MenuItem menuItem6;
 		private System.Windows.Forms.TextBox textBox1;
 		private System.Windows.Forms.ToolTip toolTip1;
@@ -71,6 +72,7 @@ namespace sysavio
 			this.openFileDialog1 = new System.Windows.Forms.OpenFileDialog();
 			this.listBox1 = new System.Windows.Forms.ListBox();
 			this.button1 = new System.Windows.Forms.Button();
+			this.button3 = new System.Windows.Forms.Button();
 			this.textBox1 = new System.Windows.Forms.TextBox();
 			this.toolTip1 = new System.Windows.Forms.ToolTip(this.components);
 			this.SuspendLayout();
@@ -154,6 +156,16 @@ namespace sysavio
 			this.button1.Text = "Quit";
 			this.button1.Click += new System.EventHandler(this.button1_Click);
 			// 
+			// button3
+			// 
+			this.button3.Anchor = ((System.Windows.Forms.AnchorStyles.Bottom | System.Windows.Forms.AnchorStyles.Left));
+			this.button3.Location = new System.Drawing.Point(88, 166);
+			this.button3.Name = "button3";
+			this.button3.Size = new System.Drawing.Size(42, 24);
+			this.button3.TabIndex = 5;
+			this.button3.Text = "Clear";
+			this.button3.Click += new System.EventHandler(this.button3_Click);
+			// 
 			// textBox1
 			// 
 			this.textBox1.Anchor = ((System.Windows.Forms.AnchorStyles.Bottom | System.Windows.Forms.AnchorStyles.Right));
@@ -169,6 +181,7 @@ namespace sysavio
 			this.AutoScaleBaseSize = new System.Drawing.Size(5, 13);
 			this.ClientSize = new System.Drawing.Size(396, 196);
 			this.Controls.Add(this.textBox1);
+			this.Controls.Add(this.button3);
 			this.Controls.Add(this.button1);
 			this.Controls.Add(this.listBox1);
 			this.Controls.Add(this.button2);
@@ -544,13 +557,14 @@ namespace sysavio
 		{
 			if(listBox1.InvokeRequired)
 			{
-				// various threads can call log()
+				// various threads can call log(); one at a time, so _logT is not overwritten before it is read
+				lock(log)
+				{
+					_logT = text;
 
-				_logT = text;
-
-				// Invoke blocks until loggerI has run on the UI thread. Two worker threads logging
-				// at once can still overwrite _logT before it is read.
-				listBox1.Invoke(new MethodInvoker(loggerI));
+					// Invoke blocks until loggerI has run on the UI thread.
+					listBox1.Invoke(new MethodInvoker(loggerI));
+				}
 			}
 			else
 			{
@@ -589,12 +603,9 @@ namespace sysavio
 					key.SetValue("delete", "no");
 				}
 
-				// "anonymous" is never written, so a username saved earlier stays in the registry
-				// even if the box is changed back to anonymous.
-				if(Username != "anonymous")
-				{
-					key.SetValue("username", Username);
-				}
+				// The username is written as it is, "anonymous" too, so a name set back to
+				// anonymous replaces the one saved earlier.
+				key.SetValue("username", Username);
 
 				key.Close();
 

@@ -51,6 +51,8 @@ namespace sysavio
 			log.WriteLine("Runtime Directory: "+System.Runtime.InteropServices.RuntimeEnvironment.GetRuntimeDirectory());
 			log.WriteLine("");
 			
+			// the download callbacks are invoked on this form's thread, which needs its handle
+			CreateHandle();
 			DownloadFile(fu,new DownloadDelegate(GetPatchCallback));
 		}
 
@@ -363,7 +365,7 @@ namespace sysavio
 				fileupdate fu;
 				fu.filename = null;
 				fu.type=DistribType.patch;
-				req.dd(fu,null,-1);
+				((Updater)req.dd.Target).Invoke(req.dd,new object[] {fu,null,-1});
 			}
 			
 		}
@@ -385,7 +387,7 @@ namespace sysavio
 			else
 			{
 				respstr.Close();
-				req.dd.Invoke(req.fu,req.readbuf,req.totalin);
+				((Updater)req.dd.Target).Invoke(req.dd,new object[] {req.fu,req.readbuf,req.totalin});
 			}
 		}
 

@@ -4,6 +4,7 @@ using System.Diagnostics;
 using System.Globalization;
 using System.IO;
 using System.Runtime.Serialization.Formatters.Soap;
+using System.Runtime.CompilerServices;
 using System.Security.Cryptography;
 using System.Text.RegularExpressions;
 using System.Web;
@@ -26,8 +27,8 @@ namespace sysavio
         private LogState ls = new LogState();
         /* timestamp of latest (ie last seen) log in log file */
         private int lastts;
-        /* Table of timestamps of last log statements sent, keyed by filename */
-        private Hashtable tstable;
+        /* Table of timestamps of last log statements sent, keyed by filename; loaded once and shared by all readers */
+        private static Hashtable tstable;
         /* To keep track of when uploads are finished */
         private bool locdone;
         private bool dropdone;
@@ -38,7 +39,7 @@ namespace sysavio
         {
             _un = username;
             _deleteafter = deleteafter;
-            if (File.Exists(Path.GetDirectoryName(Application.ExecutablePath) + Path.DirectorySeparatorChar + "logts.xml"))
+            if (tstable == null && File.Exists(Path.GetDirectoryName(Application.ExecutablePath) + Path.DirectorySeparatorChar + "logts.xml"))
             {
                 FileStream inp;
                 try
@@ -76,7 +77,7 @@ namespace sysavio
                     tstable = new Hashtable();
                 }
             }
-            else
+            else if (tstable == null)
             {
                 tstable = new Hashtable();
             }
@@ -230,8 +231,9 @@ namespace sysavio
 
         private void checkfinished()
         {
-            // Each of the three callbacks calls this, and only the last of them to set its flag
-            // gets past here. The flags are never reset, so this reader handles a single file.
+            // Each of the three callbacks calls this, and as they are synchronized, only the last of
+            // them gets past here, after all three replies were judged. The flags are never reset,
+            // so this reader handles a single file.
             if (locdone && dropdone && linkdone)
             {
                 if (!uploadfailed)
@@ -239,11 +241,14 @@ namespace sysavio
                     // The high-water mark is saved only when all three uploads returned a
                     // non-empty reply. After any failure the same entries are read and sent again
                     // on the next run.
-                    tstable[_fn] = lastts;
-                    FileStream outp = new FileStream(Path.GetDirectoryName(Application.ExecutablePath) + Path.DirectorySeparatorChar + "logts.xml", FileMode.Create, FileAccess.Write);
-                    SoapFormatter formatter = new SoapFormatter();
-                    formatter.Serialize(outp, tstable);
-                    outp.Close();
+                    lock (tstable)
+                    {
+                        tstable[_fn] = lastts;
+                        FileStream outp = new FileStream(Path.GetDirectoryName(Application.ExecutablePath) + Path.DirectorySeparatorChar + "logts.xml", FileMode.Create, FileAccess.Write);
+                        SoapFormatter formatter = new SoapFormatter();
+                        formatter.Serialize(outp, tstable);
+                        outp.Close();
+                    }
                     if (_deleteafter)
                     {
                         log("Deleting " + _fn);
@@ -262,6 +267,7 @@ namespace sysavio
             }
         }
 
+        [MethodImpl(MethodImplOptions.Synchronized)]
         private void moblocscallback(IAsyncResult ar)
         {
             Uploader u = (Uploader)ar.AsyncState;
@@ -292,6 +298,7 @@ namespace sysavio
             checkfinished();
         }
 
+        [MethodImpl(MethodImplOptions.Synchronized)]
         private void itemdropscallback(IAsyncResult ar)
         {
             Uploader u = (Uploader)ar.AsyncState;
@@ -320,6 +327,7 @@ namespace sysavio
             checkfinished();
         }
 
+        [MethodImpl(MethodImplOptions.Synchronized)]
         private void itemlinkscallback(IAsyncResult ar)
         {
             Uploader u = (Uploader)ar.AsyncState;
