@@ -25,11 +25,11 @@ namespace sysavio.Tests
             key.Close();
         }
 
-        static Control Find(Form1 form, string text)
+        static T Find<T>(Form1 form, string text) where T : Control
         {
             foreach (Control c in form.Controls)
-                if (c.Text == text || c is TextBox && text == null)
-                    return c;
+                if (c is T && (text == null || c.Text == text))
+                    return (T)c;
             return null;
         }
 
@@ -46,7 +46,7 @@ namespace sysavio.Tests
         {
             // a file dialog would block here
             Form1 form = new Form1();
-            Assert.AreEqual("Bobtester", Find(form, null).Text);
+            Assert.AreEqual("Bobtester", Find<TextBox>(form, null).Text);
             Assert.IsTrue(form.Menu.MenuItems[1].MenuItems[1].Checked);
             Assert.AreEqual("&Delete Log After Parsing", form.Menu.MenuItems[1].MenuItems[1].Text);
             form.Dispose();
@@ -59,7 +59,7 @@ namespace sysavio.Tests
             Form1 form = new Form1();
             form.Show();
             form.Menu.MenuItems[1].MenuItems[1].PerformClick();
-            Find(form, null).Text = "Alice";
+            Find<TextBox>(form, null).Text = "Alice";
             form.Close();
             Assert.AreEqual(eq2dir, Setting("eq2dir"));
             Assert.AreEqual("Alice", Setting("username"));
@@ -77,8 +77,8 @@ namespace sysavio.Tests
         {
             Form1 form = new Form1();
             form.Show();
-            Find(form, null).Text = "anonymous";
-            ((Button)Find(form, "Quit")).PerformClick();
+            Find<TextBox>(form, null).Text = "anonymous";
+            Find<Button>(form, "Quit").PerformClick();
             Assert.AreEqual("anonymous", Setting("username"));
         }
 
@@ -87,38 +87,35 @@ namespace sysavio.Tests
         {
             Form1 form = new Form1();
             form.Show();
-            ListBox list = null;
-            foreach (Control c in form.Controls)
-                if (c is ListBox)
-                    list = (ListBox)c;
+            ListBox list = Find<ListBox>(form, null);
             Assert.IsNotEmpty(list.Items);
-            ((Button)Find(form, "Clear")).PerformClick();
+            Find<Button>(form, "Clear").PerformClick();
             Assert.IsEmpty(list.Items);
             form.Close();
         }
 
-        // Read Logs through the window: both server folders are read, every reply is listed and
-        // the button comes back.
-        [Test]
-        public void ReadLogsListsEveryReplyAndEnablesTheButtonAgain()
+        // Clicks Read Logs over two server folders and runs the window's messages until six lines
+        // end with the given text, and a moment more for the last ENABLEBUTTON.
+        Form1 ReadLogsOverTwoFolders(string ending)
         {
-            Registry.CurrentUser.OpenSubKey("Software\\Sysavio", true).SetValue("delete", "no");
             LogReaderTests.WriteLog(Path.Combine(eq2dir, "logs/Antonia Bayle/eq2log_Bob.txt"));
             LogReaderTests.WriteLog(Path.Combine(eq2dir, "logs/Kithicor/eq2log_Al.txt"));
             Form1 form = new Form1();
             form.Show();
-            Button read = (Button)Find(form, "Read Logs");
-            read.PerformClick();
-            ListBox list = null;
-            foreach (Control c in form.Controls)
-                if (c is ListBox)
-                    list = (ListBox)c;
-            // each reader lists its replies, then re-enables the button; a moment more for the last
-            LogReaderTests.Pump(delegate { return CountReplies(list, " from Bobtester") == 6; });
+            Find<Button>(form, "Read Logs").PerformClick();
+            LogReaderTests.Pump(delegate { return CountReplies(form, ending) >= 6; });
             DateTime end = DateTime.Now.AddSeconds(1);
             LogReaderTests.Pump(delegate { return DateTime.Now > end; });
-            Assert.IsTrue(read.Enabled);
-            Assert.AreEqual(6, CountReplies(list, " from Bobtester"));
+            return form;
+        }
+
+        // Read Logs through the window: every reply is listed and the button comes back.
+        [Test]
+        public void ReadLogsListsEveryReplyAndEnablesTheButtonAgain()
+        {
+            Form1 form = ReadLogsOverTwoFolders(" from Bobtester");
+            Assert.IsTrue(Find<Button>(form, "Read Logs").Enabled);
+            Assert.AreEqual(6, CountReplies(form, " from Bobtester"));
             form.Close();
         }
 
@@ -127,36 +124,25 @@ namespace sysavio.Tests
         [Test]
         public void ReadLogsWithNoServerListsEveryFailureAndEnablesTheButtonAgain()
         {
-            LogReaderTests.WriteLog(Path.Combine(eq2dir, "logs/Antonia Bayle/eq2log_Bob.txt"));
-            LogReaderTests.WriteLog(Path.Combine(eq2dir, "logs/Kithicor/eq2log_Al.txt"));
-            Form1 form = new Form1();
-            form.Show();
-            Button read = (Button)Find(form, "Read Logs");
-            ListBox list = null;
-            foreach (Control c in form.Controls)
-                if (c is ListBox)
-                    list = (ListBox)c;
+            Form1 form;
             WebRequest.DefaultWebProxy = new WebProxy("http://127.0.0.1:1");
             try
             {
-                read.PerformClick();
-                LogReaderTests.Pump(delegate { return CountReplies(list, " upload failed.") >= 6; });
-                DateTime end = DateTime.Now.AddSeconds(1);
-                LogReaderTests.Pump(delegate { return DateTime.Now > end; });
+                form = ReadLogsOverTwoFolders(" upload failed.");
             }
             finally
             {
                 WebRequest.DefaultWebProxy = Runner.Proxy;
             }
-            Assert.IsTrue(read.Enabled);
-            Assert.AreEqual(6, CountReplies(list, " upload failed."));
+            Assert.IsTrue(Find<Button>(form, "Read Logs").Enabled);
+            Assert.AreEqual(6, CountReplies(form, " upload failed."));
             form.Close();
         }
 
-        static int CountReplies(ListBox list, string end)
+        static int CountReplies(Form1 form, string end)
         {
             int n = 0;
-            foreach (string line in list.Items)
+            foreach (string line in Find<ListBox>(form, null).Items)
                 if (line.EndsWith(end))
                     n++;
             return n;
