@@ -1,6 +1,5 @@
 using System;
 using System.IO;
-using System.Net;
 using System.Windows.Forms;
 using Microsoft.Win32;
 using NUnit.Framework;
@@ -103,9 +102,8 @@ namespace sysavio.Tests
             Form1 form = new Form1();
             form.Show();
             Find<Button>(form, "Read Logs").PerformClick();
-            LogReaderTests.Pump(delegate { return CountReplies(form, ending) >= 6; });
-            DateTime end = DateTime.Now.AddSeconds(1);
-            LogReaderTests.Pump(delegate { return DateTime.Now > end; });
+            Runner.Pump(delegate { return CountReplies(form, ending) >= 6; });
+            Runner.PumpFor(1);
             return form;
         }
 
@@ -124,16 +122,8 @@ namespace sysavio.Tests
         [Test]
         public void ReadLogsWithNoServerListsEveryFailureAndEnablesTheButtonAgain()
         {
-            Form1 form;
-            WebRequest.DefaultWebProxy = new WebProxy("http://127.0.0.1:1");
-            try
-            {
-                form = ReadLogsOverTwoFolders(" upload failed.");
-            }
-            finally
-            {
-                WebRequest.DefaultWebProxy = Runner.Proxy;
-            }
+            Form1 form = null;
+            Runner.WithNoServer(delegate { form = ReadLogsOverTwoFolders(" upload failed."); });
             Assert.IsTrue(Find<Button>(form, "Read Logs").Enabled);
             Assert.AreEqual(6, CountReplies(form, " upload failed."));
             form.Close();

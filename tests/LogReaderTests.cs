@@ -1,10 +1,7 @@
 using System;
 using System.Collections;
 using System.IO;
-using System.Net;
 using System.Runtime.Serialization.Formatters.Soap;
-using System.Threading;
-using System.Windows.Forms;
 using NUnit.Framework;
 using sysavio.UploadService;
 
@@ -49,22 +46,8 @@ namespace sysavio.Tests
             // until the readers are done, and a moment more for any late ENABLEBUTTON
             public void WaitFor(int readers)
             {
-                Pump(delegate { return Count("ENABLEBUTTON") >= readers; });
-                DateTime end = DateTime.Now.AddSeconds(0.5);
-                Pump(delegate { return DateTime.Now > end; });
-            }
-        }
-
-        public delegate bool Condition();
-
-        // Runs this thread's messages, as the program's UI thread does while replies come in.
-        public static void Pump(Condition done)
-        {
-            DateTime end = DateTime.Now.AddSeconds(30);
-            while (!done() && DateTime.Now < end)
-            {
-                Application.DoEvents();
-                Thread.Sleep(10);
+                Runner.Pump(delegate { return Count("ENABLEBUTTON") >= readers; });
+                Runner.PumpFor(0.5);
             }
         }
 
@@ -114,16 +97,11 @@ namespace sysavio.Tests
         {
             string log = WriteLog(Path.Combine(Runner.NewFolder(), "eq2log_Bob.txt"));
             Collector c = new Collector();
-            WebRequest.DefaultWebProxy = new WebProxy("http://127.0.0.1:1");
-            try
+            Runner.WithNoServer(delegate
             {
                 new LogReader(c.Log, log, "Failtester", true);
                 c.WaitFor(1);
-            }
-            finally
-            {
-                WebRequest.DefaultWebProxy = Runner.Proxy;
-            }
+            });
             Assert.Contains("Mob location upload failed.", c.Lines);
             Assert.Contains("Drop info upload failed.", c.Lines);
             Assert.Contains("Item link upload failed.", c.Lines);
@@ -159,7 +137,7 @@ namespace sysavio.Tests
             Uploader u = new Uploader();
             u.helloCompleted += delegate(object sender, helloCompletedEventArgs e) { result = e.Result; };
             u.helloAsync("Bob");
-            Pump(delegate { return result != null; });
+            Runner.Pump(delegate { return result != null; });
             Assert.AreEqual("Hello, Bob!", result);
         }
     }

@@ -6,6 +6,7 @@ using System.Net;
 using System.Net.Sockets;
 using System.Reflection;
 using System.Threading;
+using System.Windows.Forms;
 using NUnit.Framework;
 
 namespace sysavio.Tests
@@ -31,6 +32,40 @@ namespace sysavio.Tests
             string dir = Path.Combine(Path.GetTempPath(), "sysavio-test-" + Guid.NewGuid().ToString("N"));
             Directory.CreateDirectory(dir);
             return dir;
+        }
+
+        public delegate bool Condition();
+
+        // Runs this thread's messages, as the program's UI thread does while replies come in.
+        public static void Pump(Condition done)
+        {
+            DateTime end = DateTime.Now.AddSeconds(30);
+            while (!done() && DateTime.Now < end)
+            {
+                Application.DoEvents();
+                Thread.Sleep(10);
+            }
+        }
+
+        // for lines that may still come, such as a late ENABLEBUTTON
+        public static void PumpFor(double seconds)
+        {
+            DateTime end = DateTime.Now.AddSeconds(seconds);
+            Pump(delegate { return DateTime.Now > end; });
+        }
+
+        // Runs with the servers out of reach: every connection is refused.
+        public static void WithNoServer(ThreadStart run)
+        {
+            WebRequest.DefaultWebProxy = new WebProxy("http://127.0.0.1:1");
+            try
+            {
+                run();
+            }
+            finally
+            {
+                WebRequest.DefaultWebProxy = Proxy;
+            }
         }
     }
 
