@@ -266,6 +266,7 @@ namespace sysavio
 				if(copycompleted)
 				{
 					log.WriteLine("Copy completed.  Restarting as new sysavio.exe");
+					log.Close();
 					Process.Start(Path.GetDirectoryName(Application.ExecutablePath) + 
 						Path.DirectorySeparatorChar + "sysavio.exe");
 				}	
@@ -362,6 +363,9 @@ namespace sysavio
 			if(dr == DialogResult.Abort)
 			{
 				// updater says to restart sysavio
+				// released first, so the process started below does not take this one for a running copy
+				if(m != null)
+					m.ReleaseMutex();
 
 				// if we don't have "_sysavio.exe" then we start normally.
 				if(File.Exists(Path.GetDirectoryName(Application.ExecutablePath) + Path.DirectorySeparatorChar + "_sysavio.exe"))
@@ -422,7 +426,7 @@ namespace sysavio
 
 		/// <summary>
 		/// Kept in a static field so the mutex stays alive, and stays owned, for the lifetime of
-		/// the process.
+		/// the process, unless Main releases it to restart.
 		/// </summary>
 		private static System.Threading.Mutex m;
 		static bool IsAlreadyRunning() 

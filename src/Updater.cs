@@ -375,19 +375,29 @@ namespace sysavio
 			RequestState req = (RequestState)asyncResult.AsyncState;
 			Stream respstr = req.resps;
 			
-			int rc = respstr.EndRead(asyncResult);
-			if(rc > 0)
+			// a failed read or a patch list that can't be parsed ends the download as in RespCallback
+			try
 			{
-				req.totalin+=rc;
-				byte[] tmp = new byte[req.totalin+BUFFSZ];
-				Array.Copy(req.readbuf,tmp,req.totalin);
-				req.readbuf = tmp;
-				respstr.BeginRead(req.readbuf,req.totalin,BUFFSZ,new AsyncCallback(Updater.ReadCallBack),req);
+				int rc = respstr.EndRead(asyncResult);
+				if(rc > 0)
+				{
+					req.totalin+=rc;
+					byte[] tmp = new byte[req.totalin+BUFFSZ];
+					Array.Copy(req.readbuf,tmp,req.totalin);
+					req.readbuf = tmp;
+					respstr.BeginRead(req.readbuf,req.totalin,BUFFSZ,new AsyncCallback(Updater.ReadCallBack),req);
+				}
+				else
+				{
+					respstr.Close();
+					((Updater)req.dd.Target).Invoke(req.dd,new object[] {req.fu,req.readbuf,req.totalin});
+				}
 			}
-			else
+			catch(Exception ex)
 			{
-				respstr.Close();
-				((Updater)req.dd.Target).Invoke(req.dd,new object[] {req.fu,req.readbuf,req.totalin});
+				log.WriteLine("DownloadFile: {0}",ex.Message);
+				MessageBox.Show(String.Format("Error downloading update: {0}",ex.Message));
+				((Updater)req.dd.Target).Invoke(req.dd,new object[] {req.fu,null,-1});
 			}
 		}
 

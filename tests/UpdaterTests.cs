@@ -1,4 +1,5 @@
 using System;
+using System.Collections;
 using System.IO;
 using System.Security.Cryptography;
 using System.Windows.Forms;
@@ -65,6 +66,25 @@ namespace sysavio.Tests
             {
                 File.Delete(Local("_sysavio.exe"));
             }
+        }
+
+        // A patch list cut short and longer than one read ends the check, after its error box,
+        // as a failed download does; the timer answers the box, and ends a hung check after 20 s.
+        [Test]
+        public void PatchListCutShortEndsTheCheckAfterItsError()
+        {
+            Publish(new string(' ', 2 * Updater.BUFFSZ) + "<file name=\"");
+            DateTime end = DateTime.Now.AddSeconds(20);
+            Timer ok = new Timer();
+            ok.Tick += delegate
+            {
+                foreach (Form f in new ArrayList(Application.OpenForms))
+                    if (f.GetType().Name == "MessageBoxForm" || DateTime.Now > end)
+                        f.BeginInvoke(new MethodInvoker(f.Close));
+            };
+            ok.Start();
+            Assert.AreEqual(DialogResult.OK, new Updater().ShowDialog());
+            ok.Dispose();
         }
     }
 }
