@@ -83,8 +83,9 @@ namespace sysavio.Tests
                         f.BeginInvoke(new MethodInvoker(f.Close));
             };
             ok.Start();
-            Assert.AreEqual(DialogResult.OK, new Updater().ShowDialog());
+            DialogResult result = new Updater().ShowDialog();
             ok.Dispose();
+            Assert.AreEqual(DialogResult.OK, result);
         }
     }
 }
