@@ -353,10 +353,10 @@ namespace sysavio
 			// Abort from the updater means restart. The _sysavio.exe copy is preferred if present,
 			// so the replacement path above runs. OK runs the form normally. Any other result ends
 			// the program with startup.log kept for inspection.
-			Updater x = new Updater();
+			Updater updater = new Updater();
 
 			// check for the updater exiting with restart
-			DialogResult dr=x.ShowDialog();
+			DialogResult dr=updater.ShowDialog();
 			
 
 			// check for restart result
@@ -514,13 +514,13 @@ namespace sysavio
 
 				foreach(string s in strs)
 				{
-					string zoneName = s.Substring(s.LastIndexOf(Path.DirectorySeparatorChar)+1);
+					string serverName = s.Substring(s.LastIndexOf(Path.DirectorySeparatorChar)+1);
 
-					if(zoneName == "Kithicor" || zoneName == "The Bazaar" || zoneName == "Permafrost" ||
-						zoneName == "Nektulos" || zoneName == "Lucan DLere" || zoneName == "Mistmoore" ||	zoneName == "Befallen" ||
-						zoneName == "Unrest" || zoneName == "Najena" || zoneName == "Blackburrow" || zoneName == "Everfrost" ||
-						zoneName == "Butcherblock" || zoneName == "Guk" || zoneName == "Oasis" || zoneName == "Crushbone" ||
-						zoneName == "Antonia Bayle")
+					if(serverName == "Kithicor" || serverName == "The Bazaar" || serverName == "Permafrost" ||
+						serverName == "Nektulos" || serverName == "Lucan DLere" || serverName == "Mistmoore" ||	serverName == "Befallen" ||
+						serverName == "Unrest" || serverName == "Najena" || serverName == "Blackburrow" || serverName == "Everfrost" ||
+						serverName == "Butcherblock" || serverName == "Guk" || serverName == "Oasis" || serverName == "Crushbone" ||
+						serverName == "Antonia Bayle")
 					{
 						string[] files = Directory.GetFiles(s, "eq2log_*.txt");
 

@@ -56,10 +56,10 @@ namespace sysavio
 
                 try
                 {
-                    SoapFormatter outp = new SoapFormatter();
+                    SoapFormatter formatter = new SoapFormatter();
                     // The table maps each log file name to the last timestamp that was uploaded,
                     // and is stored in SOAP format next to the executable.
-                    tstable = (Hashtable)outp.Deserialize(inp);
+                    tstable = (Hashtable)formatter.Deserialize(inp);
                     inp.Close();
                 }
                 catch (Exception ex)

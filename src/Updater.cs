@@ -143,9 +143,9 @@ namespace sysavio
 				
 			try
 			{
-				FileStream fsin = File.Create(newfname);
-				fsin.Write(data,0,length);
-				fsin.Close();
+				FileStream fsout = File.Create(newfname);
+				fsout.Write(data,0,length);
+				fsout.Close();
 				log.WriteLine("GetBinaryCallback: Wrote file: {0}",newfname);
 			}
 			catch(Exception ex)
