@@ -531,7 +531,7 @@ namespace sysavio
 							button2.Enabled = false;
 
 							log.Invoke("Loading " + f + "...");
-							LogReader lr1 = new LogReader(log, f, Username, menuItem6.Checked);
+							new LogReader(log, f, Username, menuItem6.Checked);
 						}
 					}
 				}

@@ -327,7 +327,7 @@ namespace sysavio
 
 		private void DownloadFile(fileupdate fu,DownloadDelegate dd)
 		{
-			log.WriteLine("DownloadFile: {0} ({1})",fu.filename,((DistribType)fu.type).ToString());
+			log.WriteLine("DownloadFile: {0} ({1})",fu.filename,fu.type.ToString());
 			try
 			{
                 statusBar1.Text = string.Format("Downloading {0}...",fu.filename);
