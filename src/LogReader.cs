@@ -184,12 +184,8 @@ namespace sysavio
                                 Match m2 = looted.Match(logstr);
                                 string lootitem = m2.Groups[1].ToString();
                                 string lootmob = m2.Groups[2].ToString();
-                                string lootzone = m2.Groups[3].ToString();
-                                string lootx = m2.Groups[4].ToString();
-                                string looty = m2.Groups[5].ToString();
-                                string lootz = m2.Groups[6].ToString();
                                 // The item and mob lists are filled together and must stay
-                                // index-aligned. Zone and coordinates are captured but not sent.
+                                // index-aligned. Zone and coordinates (groups 3 to 6) are not sent.
                                 itemdropitem.Add(lootitem);
                                 itemdropmob.Add(lootmob);
                             }
